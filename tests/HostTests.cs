@@ -5,6 +5,7 @@
 using System;
 using System.IO;
 using HarmonyLib;
+using SlotAnchor;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -30,6 +31,8 @@ public class HostTests : IDisposable {
     }
 
     Inventory Bag => host.Player.GetInventory();
+    const string DataKey = "cz.torrodor.valheim.slotanchor.rules.v1";
+    const string Locked = "Políčko uzamčeno — pouze ruční přesuny";
     static string At(Inventory inv, int x, int y) => inv.GetItemAt(x, y) is { } i ? i.m_dropPrefab.name + " " + i.m_stack : null;
 
     [Fact]
@@ -41,5 +44,46 @@ public class HostTests : IDisposable {
         Run("give Wood 30", "give Stone 5");
         Assert.Equal("Wood 30", At(Bag, 0, 0));
         Assert.Equal("Stone 5", At(Bag, 1, 0));
+    }
+
+    [Fact]
+    public void TheKeyLocksAndUnlocksTheHoveredPlayerCellInThePlayersData() {
+        Assert.Contains(Locked, Run("give Wood 10", "inv", "hover player 0 0", "press J"));
+        Assert.Equal("Wood", RuleBook.Decode(host.Player.m_customData[DataKey]).Slots["0,0"]);
+        Assert.Contains("#Wood 10", Run("show"));
+        var output = Run("press J", "show");
+        Assert.Contains("Políčko odemčeno", output);
+        Assert.DoesNotContain("#", output);
+        Assert.Empty(RuleBook.Decode(host.Player.m_customData[DataKey]).Slots);
+    }
+
+    [Fact]
+    public void AChestLockIsKeptInTheChestsZdoAndShownAfterReopening() {
+        Assert.Contains(Locked, Run("open chest", "give Stone 5 chest", "hover chest 0 0", "press J"));
+        Assert.Equal("Stone", RuleBook.Decode(host.containers["chest"].m_nview.GetZDO().GetString(DataKey, "")).Slots["0,0"]);
+        Assert.Contains("#Stone 5", Run("close", "open chest", "show"));
+    }
+
+    [Fact]
+    public void TheKeyLocksNothingOnAnEmptyCellInAChestNotOwnedOrWhileChatHasFocus() {
+        Assert.Contains("Nejdřív vlož do políčka předmět.", Run("inv", "hover player 0 0", "press J"));
+        Assert.Contains("Truhla ještě není připravená. Zkus J znovu.", Run("open remote", "give Wood 5 chest", "hover chest 0 0", "press J"));
+        Assert.Equal("", Run("give Wood 1", "inv", "hover player 0 0", "chat on", "press J"));
+        Assert.False(host.Player.m_customData.ContainsKey(DataKey));
+        Assert.Equal("", host.containers["remote"].m_nview.GetZDO().GetString(DataKey, ""));
+    }
+
+    [Fact]
+    public void ALockedCellWhoseItemMovedAwayShowsTheGhostOfItsIcon() {
+        var output = Run("give Wood 10", "inv", "hover player 0 0", "press J", "click player 0 0", "click player 3 0", "show");
+        Assert.Contains("#(Wood)", output);
+        Assert.Equal("Wood 10", At(Bag, 3, 0));
+    }
+
+    [Fact]
+    public void ALockKeySetInTheConfigFileLocksAndJDoesNothing() {
+        File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Id + ".cfg"), "[1. Controls]\nLock key = K\n");
+        Assert.Equal("", Run("give Wood 1", "inv", "hover player 0 0", "press J"));
+        Assert.Contains(Locked, Run("press K"));
     }
 }

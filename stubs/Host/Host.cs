@@ -14,10 +14,10 @@ using UnityEngine;
 
 public sealed class Host : IDisposable {
     readonly List<BaseUnityPlugin> plugins = new();
-    readonly Dictionary<string, Container> containers = new();
     public readonly Player Player;
     public readonly InventoryGui Gui;
     public readonly Chat Chat;
+    public readonly Dictionary<string, Container> containers = new();
 
     public Host(params string[] args) {
         Chainloader.PluginInfos.Clear();
@@ -52,8 +52,8 @@ public sealed class Host : IDisposable {
     }
 
     /// <summary>The view goes on first, so that the container's Awake finds it.</summary>
-    static Container MakeContainer(string name, bool owner) {
-        var go = new GameObject(name);
+    static Container MakeContainer(string name, bool owner, params Type[] parts) {
+        var go = new GameObject(name, parts);
         go.AddComponent<ZNetView>().m_owner = owner;
         return go.AddComponent<Container>();
     }
@@ -69,7 +69,37 @@ public sealed class Host : IDisposable {
             case null: break;
             case "give": InventoryOf(a.Length > 3 ? a[3] : "player").AddItem(ObjectDB.instance.CreateItem(a[1], int.Parse(a[2]))); break;
             case "show": Show(); break;
-            default: Console.WriteLine("Neznámý příkaz: " + line); break;
+            case "inv": Gui.Show(null); break;
+            case "open": Gui.Show(containers[a[1]]); break;
+            case "close": Gui.Hide(); break;
+            case "hover":
+                Gui.m_playerGrid.m_hovered = Gui.m_containerGrid.m_hovered = null;
+                GridOf(a[1]).m_hovered = GridOf(a[1]).m_elements.ElementAtOrDefault(int.Parse(a[3]) * InventoryOf(a[1]).GetWidth() + int.Parse(a[2]));
+                break;
+            case "press": Input.Down.Add(Enum.Parse<KeyCode>(a[1])); break;
+            case "chat": Chat.m_focus = a[1] == "on"; break;
+            case "put":
+                if (!InventoryOf(a[1]).AddItem(ObjectDB.instance.CreateItem(a[4], int.Parse(a[5])), int.Parse(a[5]), int.Parse(a[2]), int.Parse(a[3]), true))
+                    Console.WriteLine("put refused");
+                break;
+            case "click" or "move":
+                var pos = new Vector2i(int.Parse(a[2]), int.Parse(a[3]));
+                Gui.OnSelectedItem(GridOf(a[1]), InventoryOf(a[1]).GetItemAt(pos.x, pos.y), pos, a[0] == "move");
+                break;
+            case "takeall": Gui.m_currentContainer.RPC_TakeAllResponse(Player.m_playerID, true); break;
+            case "stackall": Console.WriteLine("stacked " + Open.StackAll(Player.GetInventory())); break;
+            case "relog":
+                var pkg = new ZPackage();
+                Player.GetInventory().Save(pkg);
+                pkg.SetPos(0);
+                Player.GetInventory().Load(pkg);
+                break;
+            case "die":
+                var grave = containers["grave"] = MakeContainer("grave", true, typeof(TombStone));
+                grave.GetComponent<TombStone>().m_owner = Player.m_playerID;
+                grave.m_inventory.MoveAll(Player.GetInventory());
+                break;
+            default: Console.WriteLine("Unknown command: " + line); break;
         }
         foreach (var p in plugins) p.SendMessage("Update");
         Input.Down.Clear();
