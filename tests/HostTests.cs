@@ -86,4 +86,66 @@ public class HostTests : IDisposable {
         Assert.Equal("", Run("give Wood 1", "inv", "hover player 0 0", "press J"));
         Assert.Contains(Locked, Run("press K"));
     }
+
+    /// <summary>Wood 10 locked in player cell 0,0 and Stone 5 locked in 1,0 then moved by hand to 5,0.</summary>
+    void LockWoodAndAnEmptyCell() => Run("give Wood 10", "give Stone 5", "inv", "hover player 0 0", "press J", "hover player 1 0", "press J", "click player 1 0", "click player 5 0");
+
+    [Fact]
+    public void APickupPassesOverLockedCellsWhileAMoveByHandTopsUpALockedStack() {
+        LockWoodAndAnEmptyCell();
+        Run("give Wood 5");
+        Assert.Equal("Wood 10", At(Bag, 0, 0));
+        Assert.Null(At(Bag, 1, 0));
+        Assert.Equal("Wood 5", At(Bag, 2, 0));
+        Run("open chest", "give Wood 5 chest", "move chest 0 0");
+        Assert.Equal("Wood 15", At(Bag, 0, 0));
+    }
+
+    [Fact]
+    public void AnAutomaticAddIntoALockedCellIsRefused() {
+        LockWoodAndAnEmptyCell();
+        Assert.Contains("put refused", Run("put player 1 0 Stone 5"));
+        Assert.Null(At(Bag, 1, 0));
+    }
+
+    [Fact]
+    public void ADropByHandIntoALockedCellTakesOnlyItsItemAndRefusesASwapIntoIt() {
+        const string Reserved = "Políčko je rezervované pro jiný předmět. Odemkni ho klávesou J.";
+        LockWoodAndAnEmptyCell();
+        Run("click player 5 0", "click player 1 0");
+        Assert.Equal("Stone 5", At(Bag, 1, 0));
+        var output = Run("click player 0 0", "click player 3 0", "click player 1 0", "click player 0 0", "click player 3 0");
+        Assert.Equal(2, output.Split(Reserved).Length - 1);
+        Assert.Null(At(Bag, 0, 0));
+        Assert.Equal("Stone 5", At(Bag, 1, 0));
+        Assert.Equal("Wood 10", At(Bag, 3, 0));
+    }
+
+    [Fact]
+    public void TakeAllLeavesTheItemsInTheChestsLockedCells() {
+        Run("open chest", "give Resin 5 chest", "give Sword 1 chest", "hover chest 1 0", "press J", "takeall");
+        var chest = host.containers["chest"].m_inventory;
+        Assert.Single(chest.GetAllItems());
+        Assert.Equal("Sword 1", At(chest, 1, 0));
+        Assert.Equal("Resin 5", At(Bag, 0, 0));
+    }
+
+    [Fact]
+    public void StackAllLeavesLockedItemsAndSkipsItemsTheChestHoldsOnlyInALockedCell() {
+        Run("give Wood 10", "give Stone 5", "give Sword 1", "open chest", "hover player 0 0", "press J",
+            "give Wood 3 chest", "give Sword 1 chest", "give Stone 2 chest", "hover chest 1 0", "press J", "stackall");
+        Assert.Equal("Wood 10", At(Bag, 0, 0));
+        Assert.Null(At(Bag, 1, 0));
+        Assert.Equal("Sword 1", At(Bag, 2, 0));
+        Assert.Equal("Stone 7", At(host.containers["chest"].m_inventory, 2, 0));
+    }
+
+    [Fact]
+    public void RelogPutsEveryItemBackInItsSavedCellLockedOnesIncluded() {
+        LockWoodAndAnEmptyCell();
+        Run("relog");
+        Assert.Equal("Wood 10", At(Bag, 0, 0));
+        Assert.Equal("Stone 5", At(Bag, 5, 0));
+        Assert.Equal(2, Bag.GetAllItems().Count);
+    }
 }
