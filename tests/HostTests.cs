@@ -148,4 +148,31 @@ public class HostTests : IDisposable {
         Assert.Equal("Stone 5", At(Bag, 5, 0));
         Assert.Equal(2, Bag.GetAllItems().Count);
     }
+
+    /// <summary>Wood, Resin and Stone in player cells 0,0 to 2,0 with Wood and Stone locked, all left in an opened grave.</summary>
+    void DieWithLockedItems() => Run("give Wood 10", "give Resin 3", "give Stone 5", "inv", "hover player 0 0", "press J", "hover player 2 0", "press J", "die", "open grave");
+
+    [Fact]
+    public void TakeAllFromTheOwnGravePutsEachItemBackInItsCellLockedOnesIncluded() {
+        DieWithLockedItems();
+        Assert.Empty(Bag.GetAllItems());
+        Run("takeall");
+        Assert.Equal(new[] { "Wood 10", "Resin 3", "Stone 5" }, new[] { At(Bag, 0, 0), At(Bag, 1, 0), At(Bag, 2, 0) });
+    }
+
+    [Fact]
+    public void ASingleItemMovedFromTheOwnGraveGoesBackToItsLockedCell() {
+        DieWithLockedItems();
+        Run("move chest 2 0");
+        Assert.Equal("Stone 5", At(Bag, 2, 0));
+    }
+
+    [Fact]
+    public void AGraveOfAnotherPlayerGetsNoRecoveryIntoLockedCells() {
+        DieWithLockedItems();
+        host.containers["grave"].GetComponent<TombStone>().m_owner = 2;
+        Run("takeall");
+        Assert.Null(At(Bag, 0, 0));
+        Assert.Null(At(Bag, 2, 0));
+    }
 }
