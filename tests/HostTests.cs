@@ -4,6 +4,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using HarmonyLib;
 using SlotAnchor;
 using Xunit;
@@ -174,5 +175,57 @@ public class HostTests : IDisposable {
         Run("takeall");
         Assert.Null(At(Bag, 0, 0));
         Assert.Null(At(Bag, 2, 0));
+    }
+
+    [Fact]
+    public void QuickStack1416InstallsTheIntegration() {
+        host = new Host("--qss", "1.4.16");
+        var printed = output.ToString();
+        Assert.Contains("Slot Anchor 0.1.5 READY. Quick Stack 1.4.16 integration installed. Key: J", printed);
+        Assert.Equal(6, printed.Split("Protected QSS").Length - 1);
+    }
+
+    [Fact]
+    public void AnotherQuickStackVersionDisablesThePluginWithNoPatchLeft() {
+        host = new Host("--qss", "1.4.15");
+        Assert.Contains("Slot Anchor DISABLED; no locks are active: System.NotSupportedException: Quick Stack 1.4.15 is installed; supported version is 1.4.16", output.ToString());
+        Assert.False(Harmony.HasAnyPatches(Plugin.Id));
+        Assert.Equal("", Run("give Wood 1", "inv", "hover player 0 0", "press J"));
+    }
+
+    [Fact]
+    public void SortLeavesLockedCellsAndTheirItemsInPlace() {
+        host = new Host("--qss", "1.4.16");
+        Run("give Sword 1", "put player 3 1 Wood 10", "put player 0 2 Stone 5", "put player 6 1 Resin 4", "inv",
+            "hover player 0 0", "press J", "click player 0 0", "click player 5 2", "hover player 3 1", "press J", "sort player");
+        Assert.Equal(new[] { null, "Resin 4", "Stone 5", "Sword 1" }, Enumerable.Range(0, 4).Select(x => At(Bag, x, 0)));
+        Assert.Equal("Wood 10", At(Bag, 3, 1));
+    }
+
+    [Theory]
+    [InlineData("quickstack", "Stone 5")]
+    [InlineData("restock", "Stone 5")]
+    [InlineData("storeall", null)]
+    [InlineData("takeallqss", "Stone 5")]
+    [InlineData("trash Wood", "Stone 5")]
+    public void QuickStackMovesLeaveTheItemsInLockedCells(string command, string playerStone) {
+        host = new Host("--qss", "1.4.16");
+        Run("give Stone 5", "put player 3 1 Wood 10", "inv", "hover player 3 1", "press J",
+            "open chest", "give Stone 30 chest", "give Wood 3 chest", "hover chest 0 0", "press J", command);
+        Assert.Equal("Wood 10", At(Bag, 3, 1));
+        Assert.Equal("Stone 30", At(host.containers["chest"].m_inventory, 0, 0));
+        Assert.Equal(playerStone, At(Bag, 0, 0));
+    }
+
+    [Fact]
+    public void ASortIsStoppedWhereAnItemLiesOutsideTheGridOrTwoShareACell() {
+        const string Stopped = "Třídění zastaveno: inventář obsahuje neplatné nebo překrývající se pozice.";
+        host = new Host("--qss", "1.4.16");
+        Run("give Wood 10", "give Stone 5");
+        Bag.GetAllItems()[1].m_gridPos = new(8, 0);
+        Assert.Contains(Stopped, Run("sort player"));
+        Bag.GetAllItems()[1].m_gridPos = new(0, 0);
+        Assert.Contains(Stopped, Run("sort player"));
+        Assert.Equal(new(0, 0), Bag.GetAllItems()[1].m_gridPos);
     }
 }

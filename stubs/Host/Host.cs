@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
+using QuickStackStore;
 using UnityEngine;
 
 public sealed class Host : IDisposable {
@@ -19,6 +20,9 @@ public sealed class Host : IDisposable {
     public readonly Chat Chat;
     public readonly Dictionary<string, Container> containers = new();
 
+    const string QssId = "goldenrevolver.quick_stack_store";
+
+    /// <summary>--qss VERSION loads the Quick Stack stand-in first, registered under that version.</summary>
     public Host(params string[] args) {
         Chainloader.PluginInfos.Clear();
         var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
@@ -39,6 +43,11 @@ public sealed class Host : IDisposable {
         Gui.m_containerGrid = Grid("ContainerGrid");
         Gui.Hide();
         var manager = new GameObject("BepInEx_Manager");
+        if (Array.IndexOf(args, "--qss") is var i and >= 0) {
+            plugins.AddRange(Chainloader.Load(Path.Combine(AppContext.BaseDirectory, "QuickStackStore.dll"), manager));
+            var meta = Chainloader.PluginInfos[QssId].Metadata;
+            Chainloader.PluginInfos[QssId].Metadata = new BepInPlugin(meta.GUID, meta.Name, args[i + 1]);
+        }
         plugins.AddRange(Chainloader.Load(Path.Combine(AppContext.BaseDirectory, "SlotAnchor.dll"), manager));
         foreach (var p in plugins) p.SendMessage("Start");
         containers["chest"] = MakeContainer("chest", true);
@@ -99,6 +108,15 @@ public sealed class Host : IDisposable {
                 grave.GetComponent<TombStone>().m_owner = Player.m_playerID;
                 grave.m_inventory.MoveAll(Player.GetInventory());
                 break;
+            case "sort" or "quickstack" or "restock" or "storeall" or "takeallqss" or "trash" when !Chainloader.PluginInfos.ContainsKey(QssId):
+                Console.WriteLine("Quick Stack is not installed");
+                break;
+            case "sort": SortModule.SortInternal(InventoryOf(a[1]), false, a[1] == "player" ? Player : null); break;
+            case "quickstack": QuickStackModule.DoQuickStack(Player, new() { Gui.m_currentContainer }, true); break;
+            case "restock": RestockModule.DoRestock(Player, new() { Gui.m_currentContainer }); break;
+            case "storeall": StoreTakeAllModule.MoveAllItemsInOrder(Player.GetInventory(), Open); break;
+            case "takeallqss": StoreTakeAllModule.MoveAllItemsInOrder(Open, Player.GetInventory()); break;
+            case "trash": TrashModule.QuickTrash(Player.GetInventory(), new[] { a[1] }); break;
             default: Console.WriteLine("Unknown command: " + line); break;
         }
         foreach (var p in plugins) p.SendMessage("Update");
