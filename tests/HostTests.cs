@@ -63,6 +63,8 @@ public class HostTests : IDisposable {
         Assert.Contains(Locked, Run("open chest", "give Stone 5 chest", "hover chest 0 0", "press J"));
         Assert.Equal("Stone", RuleBook.Decode(host.containers["chest"].m_nview.GetZDO().GetString(DataKey, "")).Slots["0,0"]);
         Assert.Contains("#Stone 5", Run("close", "open chest", "show"));
+        host.containers["chest"].m_nview.GetZDO().Set(DataKey, "1|");
+        Assert.DoesNotContain("#", Run("", "show"));
     }
 
     [Fact]
