@@ -61,9 +61,9 @@ public class HostTests : IDisposable {
     [Fact]
     public void AChestLockIsKeptInTheChestsZdoAndShownAfterReopening() {
         Assert.Contains(Locked, Run("open chest", "give Stone 5 chest", "hover chest 0 0", "press J"));
-        Assert.Equal("Stone", RuleBook.Decode(host.containers["chest"].m_nview.GetZDO().GetString(DataKey, "")).Slots["0,0"]);
+        Assert.Equal("Stone", RuleBook.Decode(host.Containers["chest"].m_nview.GetZDO().GetString(DataKey, "")).Slots["0,0"]);
         Assert.Contains("#Stone 5", Run("close", "open chest", "show"));
-        host.containers["chest"].m_nview.GetZDO().Set(DataKey, "1|");
+        host.Containers["chest"].m_nview.GetZDO().Set(DataKey, "1|");
         Assert.DoesNotContain("#", Run("", "show"));
     }
 
@@ -73,7 +73,7 @@ public class HostTests : IDisposable {
         Assert.Contains("Truhla ještě není připravená. Zkus J znovu.", Run("open remote", "give Wood 5 chest", "hover chest 0 0", "press J"));
         Assert.Equal("", Run("give Wood 1", "inv", "hover player 0 0", "chat on", "press J"));
         Assert.False(host.Player.m_customData.ContainsKey(DataKey));
-        Assert.Equal("", host.containers["remote"].m_nview.GetZDO().GetString(DataKey, ""));
+        Assert.Equal("", host.Containers["remote"].m_nview.GetZDO().GetString(DataKey, ""));
     }
 
     [Fact]
@@ -127,7 +127,7 @@ public class HostTests : IDisposable {
     [Fact]
     public void TakeAllLeavesTheItemsInTheChestsLockedCells() {
         Run("open chest", "give Resin 5 chest", "give Sword 1 chest", "hover chest 1 0", "press J", "takeall");
-        var chest = host.containers["chest"].m_inventory;
+        var chest = host.Containers["chest"].m_inventory;
         Assert.Single(chest.GetAllItems());
         Assert.Equal("Sword 1", At(chest, 1, 0));
         Assert.Equal("Resin 5", At(Bag, 0, 0));
@@ -140,7 +140,7 @@ public class HostTests : IDisposable {
         Assert.Equal("Wood 10", At(Bag, 0, 0));
         Assert.Null(At(Bag, 1, 0));
         Assert.Equal("Sword 1", At(Bag, 2, 0));
-        Assert.Equal("Stone 7", At(host.containers["chest"].m_inventory, 2, 0));
+        Assert.Equal("Stone 7", At(host.Containers["chest"].m_inventory, 2, 0));
     }
 
     [Fact]
@@ -173,7 +173,7 @@ public class HostTests : IDisposable {
     [Fact]
     public void AGraveOfAnotherPlayerGetsNoRecoveryIntoLockedCells() {
         DieWithLockedItems();
-        host.containers["grave"].GetComponent<TombStone>().m_owner = 2;
+        host.Containers["grave"].GetComponent<TombStone>().m_owner = 2;
         Run("takeall");
         Assert.Null(At(Bag, 0, 0));
         Assert.Null(At(Bag, 2, 0));
@@ -215,7 +215,7 @@ public class HostTests : IDisposable {
         Run("give Stone 5", "put player 3 1 Wood 10", "inv", "hover player 3 1", "press J",
             "open chest", "give Stone 30 chest", "give Wood 3 chest", "hover chest 0 0", "press J", command);
         Assert.Equal("Wood 10", At(Bag, 3, 1));
-        Assert.Equal("Stone 30", At(host.containers["chest"].m_inventory, 0, 0));
+        Assert.Equal("Stone 30", At(host.Containers["chest"].m_inventory, 0, 0));
         Assert.Equal(playerStone, At(Bag, 0, 0));
     }
 

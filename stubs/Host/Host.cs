@@ -18,7 +18,7 @@ public sealed class Host : IDisposable {
     public readonly Player Player;
     public readonly InventoryGui Gui;
     public readonly Chat Chat;
-    public readonly Dictionary<string, Container> containers = new();
+    public readonly Dictionary<string, Container> Containers = new();
 
     const string QssId = "goldenrevolver.quick_stack_store";
 
@@ -50,8 +50,8 @@ public sealed class Host : IDisposable {
         }
         plugins.AddRange(Chainloader.Load(Path.Combine(AppContext.BaseDirectory, "SlotAnchor.dll"), manager));
         foreach (var p in plugins) p.SendMessage("Start");
-        containers["chest"] = MakeContainer("chest", true);
-        containers["remote"] = MakeContainer("remote", false);
+        Containers["chest"] = MakeContainer("chest", true);
+        Containers["remote"] = MakeContainer("remote", false);
     }
 
     InventoryGrid Grid(string name) {
@@ -79,7 +79,7 @@ public sealed class Host : IDisposable {
             case "give": InventoryOf(a.Length > 3 ? a[3] : "player").AddItem(ObjectDB.instance.CreateItem(a[1], int.Parse(a[2]))); break;
             case "show": Show(); break;
             case "inv": Gui.Show(null); break;
-            case "open": Gui.Show(containers[a[1]]); break;
+            case "open": Gui.Show(Containers[a[1]]); break;
             case "close": Gui.Hide(); break;
             case "hover":
                 Gui.m_playerGrid.m_hovered = Gui.m_containerGrid.m_hovered = null;
@@ -104,7 +104,7 @@ public sealed class Host : IDisposable {
                 Player.GetInventory().Load(pkg);
                 break;
             case "die":
-                var grave = containers["grave"] = MakeContainer("grave", true, typeof(TombStone));
+                var grave = Containers["grave"] = MakeContainer("grave", true, typeof(TombStone));
                 grave.GetComponent<TombStone>().m_owner = Player.m_playerID;
                 grave.m_inventory.MoveAll(Player.GetInventory());
                 break;

@@ -46,8 +46,8 @@ public class Component : Object {
     public Transform transform => gameObject.transform;
     public T GetComponent<T>() => gameObject.GetComponent<T>();
     public Component GetComponent(Type type) => gameObject.GetComponent(type);
-    public void SendMessage(string method, params object[] args) =>
-        GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, args.Length == 0 ? null : args);
+    public void SendMessage(string method) =>
+        GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null);
 }
 
 public class MonoBehaviour : Component { }
