@@ -69,11 +69,13 @@ namespace BepInEx.Bootstrap {
         /// <summary>Registers each plugin of the assembly in PluginInfos, then adds it to the manager,
         /// which runs its Awake. Start is the engine's, before the first frame.</summary>
         public static List<BaseUnityPlugin> Load(string path, GameObject manager) {
-            var types = Assembly.LoadFrom(path).GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.GetCustomAttribute<BepInPlugin>() != null);
-            return types.Select(t => {
-                var info = PluginInfos[t.GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo { Metadata = t.GetCustomAttribute<BepInPlugin>() };
-                return info.Instance = (BaseUnityPlugin)manager.AddComponent(t);
-            }).ToList();
+            var plugins = new List<BaseUnityPlugin>();
+            foreach (var t in Assembly.LoadFrom(path).GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)))) {
+                if (t.GetCustomAttribute<BepInPlugin>() is not { } meta) continue;
+                var info = PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
+                plugins.Add(info.Instance = (BaseUnityPlugin)manager.AddComponent(t));
+            }
+            return plugins;
         }
     }
 }
