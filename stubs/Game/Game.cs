@@ -122,8 +122,7 @@ public class Inventory {
     /// <summary>Each item goes to its own cell where it can, else in as a pickup.</summary>
     public void MoveAll(Inventory from) {
         foreach (var item in from.m_inventory.ToList())
-            if (AddItem(item, item.m_stack, item.m_gridPos.x, item.m_gridPos.y, true) || AddItem(item.Clone()))
-                from.RemoveItem(item, item.m_stack);
+            if (!MoveItemToThis(from, item, item.m_stack, item.m_gridPos.x, item.m_gridPos.y)) MoveItemToThis(from, item);
     }
 
     public bool MoveItemToThis(Inventory from, ItemDrop.ItemData item) {
@@ -142,10 +141,7 @@ public class Inventory {
     public int StackAll(Inventory from) {
         int moved = 0;
         foreach (var item in from.m_inventory.ToList())
-            if (ContainsItemByName(item.m_shared.m_name) && AddItem(item.Clone())) {
-                from.RemoveItem(item, item.m_stack);
-                moved++;
-            }
+            if (ContainsItemByName(item.m_shared.m_name) && MoveItemToThis(from, item)) moved++;
         return moved;
     }
 
