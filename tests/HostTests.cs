@@ -22,7 +22,7 @@ public class HostTests : IDisposable {
 
     public void Dispose() => host?.Dispose();
 
-    /// <summary>Starts a host with the given start options unless one runs, runs the lines and
+    /// <summary>Starts a host unless one runs, runs the lines and
     /// returns what they printed.</summary>
     string Run(params string[] lines) {
         host ??= new Host();
