@@ -6,7 +6,7 @@
  * activeGraveRecovery lets an item land in a locked slot that reserves it at the grid position it
  * had in the grave.
  */
-using System;using System.Collections.Generic;using System.Linq;using System.Reflection;using System.Reflection.Emit;using BepInEx.Bootstrap;using HarmonyLib;using UnityEngine;using InventoryAccess=ItemDrop.ItemData;using Position=Vector2i;
+using System;using System.Collections.Generic;using System.Linq;using System.Reflection;using System.Reflection.Emit;using BepInEx.Bootstrap;using HarmonyLib;using UnityEngine;using InventoryAccess=ItemDrop.ItemData;
 namespace SlotAnchor;
 static class Patches{
 /// <summary>

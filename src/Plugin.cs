@@ -13,7 +13,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx; using BepInEx.Configuration; using HarmonyLib; using UnityEngine;
-using InventoryAccess = ItemDrop.ItemData; using Position = Vector2i;
+using InventoryAccess = ItemDrop.ItemData;
 namespace SlotAnchor;
 [BepInPlugin(Id,"Slot Anchor","0.1.5"),BepInDependency(QssId,BepInDependency.DependencyFlags.SoftDependency),BepInIncompatibility("com.Azura.slotlock")]
 public sealed class Plugin:BaseUnityPlugin{
