@@ -6,7 +6,7 @@
  * activeGraveRecovery lets an item land in a locked slot that reserves it at the grid position it
  * had in the grave.
  */
-using System;using System.Collections.Generic;using System.Linq;using System.Reflection;using System.Reflection.Emit;using BepInEx.Bootstrap;using HarmonyLib;using UnityEngine;using InventoryAccess=ItemDrop.ItemData;
+using System;using System.Collections.Generic;using System.Linq;using System.Reflection;using System.Reflection.Emit;using BepInEx.Bootstrap;using HarmonyLib;using UnityEngine;using ItemData=ItemDrop.ItemData;
 namespace SlotAnchor;
 static class Patches{
 /// <summary>
@@ -43,7 +43,7 @@ static int auto;
   activeGraveRecovery=GetGraveRecovery(__0,__instance);
  }
  public static void EndGraveRecovery(GraveRecovery __state)=>activeGraveRecovery=__state;
- static bool CanRestoreGraveSlot(GraveRecovery recovery,Inventory destination,ItemDrop.ItemData item,int x,int y,RuleBook rules){
+ static bool CanRestoreGraveSlot(GraveRecovery recovery,Inventory destination,ItemData item,int x,int y,RuleBook rules){
   if(recovery==null||recovery.Destination!=destination)return false;
   var p=Plugin.Pos(item);
   // The item's own grid position must match a reserved slot for its identity. That cell must be
@@ -56,7 +56,7 @@ static int auto;
  /// positional overload. The context is set around that call so AddAt allows the locked cell. If
  /// the positional move fails, the original still runs.
  /// </summary>
- public static bool RecoverSingleGraveItem(Inventory __instance,Inventory __0,ItemDrop.ItemData __1){
+ public static bool RecoverSingleGraveItem(Inventory __instance,Inventory __0,ItemData __1){
   var recovery=GetGraveRecovery(__0,__instance);
   if(recovery==null||__1==null||__1.m_stack<=0)return true;
   var p=Plugin.Pos(__1);int x=Plugin.X(p),y=Plugin.Y(p);
@@ -70,13 +70,13 @@ static int auto;
  /// Arguments 0 and 1 are item lists and argument 2 is the inventory whose rules apply. Both lists
  /// are filtered by each item's grid position.
  /// </summary>
- public static void QuickStackTransfer(object[] __args){if(!Plugin.Ready||Plugin.Loading>0)return;var rules=Plugin.Rules((Inventory)__args[2]);for(int i=0;i<2;i++)QuickStackProtection.Filter((List<InventoryAccess>)__args[i],rules,item=>Plugin.X(Plugin.Pos(item)),item=>Plugin.Y(Plugin.Pos(item)));}
+ public static void QuickStackTransfer(object[] __args){if(!Plugin.Ready||Plugin.Loading>0)return;var rules=Plugin.Rules((Inventory)__args[2]);for(int i=0;i<2;i++)QuickStackProtection.Filter((List<ItemData>)__args[i],rules,item=>Plugin.X(Plugin.Pos(item)),item=>Plugin.Y(Plugin.Pos(item)));}
  /// <summary>
  /// Exit handlers restore the saved depth instead of decrementing. Because they run as finalizers,
  /// a throwing original cannot leave a counter raised.
  /// </summary>
  public static void ManualEnter(out int __state){__state=Plugin.Manual;Plugin.Manual++;}public static void ManualExit(int __state)=>Plugin.Manual=__state;public static void LoadEnter(out int __state){__state=Plugin.Loading;Plugin.Loading++;}public static void LoadExit(int __state)=>Plugin.Loading=__state;public static void AutoEnter(out int __state){__state=auto;auto++;}public static void AutoExit(int __state)=>auto=__state;
- public static List<InventoryAccess> MoveAllItems(Inventory inv)=>auto>0?Plugin.UnlockedItems(inv):Plugin.Items(inv);
+ public static List<ItemData> MoveAllItems(Inventory inv)=>auto>0?Plugin.UnlockedItems(inv):Plugin.Items(inv);
  /// <summary>
  /// Reads of the m_inventory field and calls to GetAllItems() in the target are replaced with calls
  /// to the named static method.
@@ -86,9 +86,9 @@ static int auto;
  public static IEnumerable<CodeInstruction> StackReads(IEnumerable<CodeInstruction> src)=>ReplaceReads(src,"StackCandidates",typeof(Plugin));
  public static IEnumerable<CodeInstruction> QuickStackChestReads(IEnumerable<CodeInstruction> source,ILGenerator generator)
    =>Instrumentation.QuickStackChestReads(source,Plugin.ItemsField,AccessTools.Method(typeof(Plugin),"UnlockedItems"),
-     AccessTools.PropertyGetter(typeof(List<InventoryAccess>),"Count"),
-     AccessTools.PropertyGetter(typeof(List<InventoryAccess>),"Item"),
-     generator.DeclareLocal(typeof(List<InventoryAccess>)));
+     AccessTools.PropertyGetter(typeof(List<ItemData>),"Count"),
+     AccessTools.PropertyGetter(typeof(List<ItemData>),"Item"),
+     generator.DeclareLocal(typeof(List<ItemData>)));
  /// <summary>
  /// After the list reads are filtered, ContainsItemByName is also replaced, so an item that sits
  /// only in a locked chest slot does not count as present.
@@ -115,16 +115,16 @@ static int auto;
  /// Allowed when locks are not enforced, when the cell is unlocked, or during a manual action when
  /// the cell's rule accepts the item's identity.
  /// </summary>
- static bool MayAdd(Inventory inv,InventoryAccess item,int x,int y){if(!Plugin.Ready||Plugin.Loading>0)return true;var rules=Plugin.Rules(inv);return !rules.Locked(x,y)||(Plugin.Manual>0&&rules.Accepts(x,y,Plugin.Identity(item)));}
+ static bool MayAdd(Inventory inv,ItemData item,int x,int y){if(!Plugin.Ready||Plugin.Loading>0)return true;var rules=Plugin.Rules(inv);return !rules.Locked(x,y)||(Plugin.Manual>0&&rules.Accepts(x,y,Plugin.Identity(item)));}
  /// <summary>
  /// Only AddAt allows a grave restore. On a veto both prefixes set the result to false and skip the
  /// original.
  /// </summary>
- public static bool AddAt(Inventory __instance,object[] __args,ref bool __result){var item=(InventoryAccess)__args[0];int x=(int)__args[2],y=(int)__args[3];if(MayAdd(__instance,item,x,y))return true;if(activeGraveRecovery!=null&&CanRestoreGraveSlot(activeGraveRecovery,__instance,item,x,y,Plugin.Rules(__instance)))return true;__result=false;return false;}public static bool AddPos(Inventory __instance,object[] __args,ref bool __result){if(MayAdd(__instance,(InventoryAccess)__args[0],Plugin.X(__args[1]),Plugin.Y(__args[1])))return true;__result=false;return false;}
+ public static bool AddAt(Inventory __instance,object[] __args,ref bool __result){var item=(ItemData)__args[0];int x=(int)__args[2],y=(int)__args[3];if(MayAdd(__instance,item,x,y))return true;if(activeGraveRecovery!=null&&CanRestoreGraveSlot(activeGraveRecovery,__instance,item,x,y,Plugin.Rules(__instance)))return true;__result=false;return false;}public static bool AddPos(Inventory __instance,object[] __args,ref bool __result){if(MayAdd(__instance,(ItemData)__args[0],Plugin.X(__args[1]),Plugin.Y(__args[1])))return true;__result=false;return false;}
  /// <summary>
  /// Refuses the drop if the target cell does not accept the item, or if swapping would put a
  /// different kind of existing item into a source cell that does not accept it. Example: dropping a
  /// sword onto a cell locked for wood is refused.
  /// </summary>
- public static bool Drop(InventoryGrid __instance,object[] __args,ref bool __result){if(!Plugin.Ready)return true;var source=(Inventory)__args[0];var item=(InventoryAccess)__args[1];var pos=__args[3];var target=__instance.GetInventory();var existing=target.GetItemAt(Plugin.X(pos),Plugin.Y(pos));var p=Plugin.Pos(item);if(!Plugin.Rules(target).Accepts(Plugin.X(pos),Plugin.Y(pos),Plugin.Identity(item))||(existing!=null&&Plugin.Identity(existing)!=Plugin.Identity(item)&&!Plugin.Rules(source).Accepts(Plugin.X(p),Plugin.Y(p),Plugin.Identity(existing)))){__result=false;Plugin.Message("Políčko je rezervované pro jiný předmět. Odemkni ho klávesou J.");return false;}return true;}
+ public static bool Drop(InventoryGrid __instance,object[] __args,ref bool __result){if(!Plugin.Ready)return true;var source=(Inventory)__args[0];var item=(ItemData)__args[1];var pos=__args[3];var target=__instance.GetInventory();var existing=target.GetItemAt(Plugin.X(pos),Plugin.Y(pos));var p=Plugin.Pos(item);if(!Plugin.Rules(target).Accepts(Plugin.X(pos),Plugin.Y(pos),Plugin.Identity(item))||(existing!=null&&Plugin.Identity(existing)!=Plugin.Identity(item)&&!Plugin.Rules(source).Accepts(Plugin.X(p),Plugin.Y(p),Plugin.Identity(existing)))){__result=false;Plugin.Message("Políčko je rezervované pro jiný předmět. Odemkni ho klávesou J.");return false;}return true;}
  public static void Draw(InventoryGrid __instance){if(Plugin.Ready)Overlay.Draw(__instance);}}

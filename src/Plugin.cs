@@ -13,7 +13,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx; using BepInEx.Configuration; using HarmonyLib; using UnityEngine;
-using InventoryAccess = ItemDrop.ItemData;
+using ItemData = ItemDrop.ItemData;
 namespace SlotAnchor;
 [BepInPlugin(Id,"Slot Anchor","0.1.5"),BepInDependency(QssId,BepInDependency.DependencyFlags.SoftDependency),BepInIncompatibility("com.Azura.slotlock")]
 public sealed class Plugin:BaseUnityPlugin{
@@ -51,14 +51,14 @@ public sealed class Plugin:BaseUnityPlugin{
  internal static object Call(object o,string n,params object[] a){var m=AccessTools.GetDeclaredMethods(o.GetType()).FirstOrDefault(x=>x.Name==n&&x.GetParameters().Length==a.Length&&x.GetParameters().Select((p,i)=>a[i]==null||p.ParameterType.IsInstanceOfType(a[i])).All(c=>c));return m==null?throw new MissingMethodException(o.GetType().FullName,n+" with compatible arguments"):m.Invoke(o,a);}
  internal static int X(object pos)=>(int)Field(pos,"x");internal static int Y(object pos)=>(int)Field(pos,"y");
  internal static readonly FieldInfo ItemsField=AccessTools.Field(typeof(Inventory),"m_inventory");
- internal static object Pos(InventoryAccess item)=>PosField.GetValue(item);
+ internal static object Pos(ItemData item)=>PosField.GetValue(item);
  /// <summary>
  /// Uses the drop prefab's name when one exists (Unity's object truth test), otherwise the shared
  /// item name. Lock rules compare against this string.
  /// </summary>
- internal static string Identity(InventoryAccess item)=>!item.m_dropPrefab?item.m_shared.m_name:item.m_dropPrefab.name;
- internal static List<InventoryAccess> Items(Inventory inv)=>(List<InventoryAccess>)ItemsField.GetValue(inv);
- static readonly FieldInfo PosField=AccessTools.Field(typeof(InventoryAccess),"m_gridPos");
+ internal static string Identity(ItemData item)=>!item.m_dropPrefab?item.m_shared.m_name:item.m_dropPrefab.name;
+ internal static List<ItemData> Items(Inventory inv)=>(List<ItemData>)ItemsField.GetValue(inv);
+ static readonly FieldInfo PosField=AccessTools.Field(typeof(ItemData),"m_gridPos");
  /// <summary>
  /// Weak tables keep no inventory alive. Register removes the old entry first because Add throws on
  /// a duplicate key.
@@ -86,23 +86,23 @@ public sealed class Plugin:BaseUnityPlugin{
  /// confirmation.
  /// </summary>
  static bool Save(Inventory inv,RuleBook rules){string raw=rules.Encode();var p=Player.m_localPlayer;if(p&&inv==p.GetInventory()){((Dictionary<string,string>)Field(p,"m_customData"))[DataKey]=raw;return true;}if(!Owners.TryGetValue(inv,out var c)||!c)return false;var nv=Field(c,"m_nview");if(nv==null||!(bool)Call(nv,"IsOwner")){Message("Truhla ještě není připravená. Zkus J znovu.");return false;}object z=Zdo(c);if(z==null)return false;Call(z,"Set",DataKey,raw);return true;}
- internal static bool Locked(Inventory inv,InventoryAccess item){var p=Pos(item);return Rules(inv).Locked(X(p),Y(p));}
+ internal static bool Locked(Inventory inv,ItemData item){var p=Pos(item);return Rules(inv).Locked(X(p),Y(p));}
  /// <summary>
  /// Returns the live list itself when not Ready, while loading, or when no slot is locked;
  /// otherwise a filtered copy. Example: locks at (0,0), items at (0,0) and (1,0) gives a list
  /// holding only the (1,0) item.
  /// </summary>
- internal static List<InventoryAccess> UnlockedItems(Inventory inv){var all=Items(inv);if(!Ready||Loading>0)return all;var rules=Rules(inv);if(rules.Slots.Count==0)return all;return all.Where(i=>{var p=Pos(i);return !rules.Locked(X(p),Y(p));}).ToList();}
+ internal static List<ItemData> UnlockedItems(Inventory inv){var all=Items(inv);if(!Ready||Loading>0)return all;var rules=Rules(inv);if(rules.Slots.Count==0)return all;return all.Where(i=>{var p=Pos(i);return !rules.Locked(X(p),Y(p));}).ToList();}
  /// <summary>
  /// During manual GUI actions, stacking may top up stacks that sit in locked slots.
  /// </summary>
- internal static List<InventoryAccess> StackCandidates(Inventory inv)=>Manual>0?Items(inv):UnlockedItems(inv);
+ internal static List<ItemData> StackCandidates(Inventory inv)=>Manual>0?Items(inv):UnlockedItems(inv);
  /// <summary>
  /// Shared sentinel returned for empty locked cells so that code searching for an empty slot treats
  /// them as occupied.
  /// </summary>
- internal static readonly InventoryAccess ReservedMarker=new();
- internal static InventoryAccess EmptyProbe(Inventory inv,int x,int y){var result=inv.GetItemAt(x,y);return result==null&&Ready&&Loading==0&&Rules(inv).Locked(x,y)?ReservedMarker:result;}
+ internal static readonly ItemData ReservedMarker=new();
+ internal static ItemData EmptyProbe(Inventory inv,int x,int y){var result=inv.GetItemAt(x,y);return result==null&&Ready&&Loading==0&&Rules(inv).Locked(x,y)?ReservedMarker:result;}
  internal static void Message(string text){if(Player.m_localPlayer)Player.m_localPlayer.Message(MessageHud.MessageType.Center,text);}
  /// <summary>
  /// Ignored while an item is being dragged or text input is active. The open container is
@@ -135,8 +135,8 @@ public sealed class Plugin:BaseUnityPlugin{
   // as taken.
   Patch(AccessTools.Method(typeof(Inventory),"FindEmptySlot"),null,null,nameof(Patches.EmptySlots));
   Patch(AccessTools.Method(typeof(Inventory),"FindFreeStackItem"),null,null,nameof(Patches.StackReads));Patch(AccessTools.Method(typeof(Inventory),"FindFreeStackSpace"),null,null,nameof(Patches.StackReads));
-  Patch(AccessTools.Method(typeof(Inventory),"AddItem",new[]{typeof(InventoryAccess),typeof(int),typeof(int),typeof(int),typeof(bool)}),nameof(Patches.AddAt));
-  var posType=PosField.FieldType;Patch(AccessTools.Method(typeof(Inventory),"AddItem",new[]{typeof(InventoryAccess),posType}),nameof(Patches.AddPos));
+  Patch(AccessTools.Method(typeof(Inventory),"AddItem",new[]{typeof(ItemData),typeof(int),typeof(int),typeof(int),typeof(bool)}),nameof(Patches.AddAt));
+  var posType=PosField.FieldType;Patch(AccessTools.Method(typeof(Inventory),"AddItem",new[]{typeof(ItemData),posType}),nameof(Patches.AddPos));
   Patch(AccessTools.Method(typeof(InventoryGrid),"DropItem"),nameof(Patches.Drop));
   // These GUI handlers count as manual, so MayAdd lets an accepted item into its locked slot.
   foreach(string n in new[]{"OnSelectedItem","OnRightClickItem","OnDropOutside","OnReleasedItem"})Patch(AccessTools.Method(typeof(InventoryGui),n),nameof(Patches.ManualEnter),null,null,nameof(Patches.ManualExit));
@@ -145,7 +145,7 @@ public sealed class Plugin:BaseUnityPlugin{
   // The prefix sets up a grave recovery before MoveAll reads its lists, and the finalizer restores
   // the previous context.
   Patch(AccessTools.Method(typeof(Inventory),"MoveAll",new Type[]{typeof(Inventory)}),nameof(Patches.BeginGraveRecovery),null,nameof(Patches.MoveAllReads),nameof(Patches.EndGraveRecovery));
-  Patch(AccessTools.Method(typeof(Inventory),nameof(Inventory.MoveItemToThis),new[]{typeof(Inventory),typeof(InventoryAccess)}),nameof(Patches.RecoverSingleGraveItem));
+  Patch(AccessTools.Method(typeof(Inventory),nameof(Inventory.MoveItemToThis),new[]{typeof(Inventory),typeof(ItemData)}),nameof(Patches.RecoverSingleGraveItem));
  Patch(AccessTools.Method(typeof(Inventory),"StackAll"),null,null,nameof(Patches.StackAllReads));
  Patch(AccessTools.Method(typeof(InventoryGrid),"UpdateGui"),null,nameof(Patches.Draw));
  }
@@ -155,4 +155,4 @@ public sealed class Plugin:BaseUnityPlugin{
  /// trimmed afterwards, and QuickStackIntoThisContainer gets both a list-filtering prefix and a
  /// chest-read transpiler.
  /// </summary>
- void InstallQss(Assembly a){foreach(string qualified in new[]{"SortModule.SortInternal","QuickStackModule.DoQuickStack","RestockModule.DoRestock","RestockModule.RestockFromThisContainer","StoreTakeAllModule.MoveAllItemsInOrder","TrashModule.QuickTrash"}){string[]p=qualified.Split('.');var m=AccessTools.Method(a.GetType("QuickStackStore."+p[0],true),p[1]);Patch(m,qualified=="SortModule.SortInternal"?nameof(Patches.ValidateSort):null,null,nameof(Patches.FilterReads));Logger.LogInfo("Protected QSS "+qualified);}Patch(AccessTools.Method(a.GetType("QuickStackStore.SortModule",true),"GetAllowedSlots"),null,nameof(Patches.AllowedSlots));Patch(AccessTools.Method(a.GetType("QuickStackStore.QuickStackModule",true),"QuickStackIntoThisContainer",new[]{typeof(List<InventoryAccess>),typeof(List<InventoryAccess>),typeof(Inventory),typeof(Inventory),typeof(bool)}),nameof(Patches.QuickStackTransfer),null,nameof(Patches.QuickStackChestReads));}}
+ void InstallQss(Assembly a){foreach(string qualified in new[]{"SortModule.SortInternal","QuickStackModule.DoQuickStack","RestockModule.DoRestock","RestockModule.RestockFromThisContainer","StoreTakeAllModule.MoveAllItemsInOrder","TrashModule.QuickTrash"}){string[]p=qualified.Split('.');var m=AccessTools.Method(a.GetType("QuickStackStore."+p[0],true),p[1]);Patch(m,qualified=="SortModule.SortInternal"?nameof(Patches.ValidateSort):null,null,nameof(Patches.FilterReads));Logger.LogInfo("Protected QSS "+qualified);}Patch(AccessTools.Method(a.GetType("QuickStackStore.SortModule",true),"GetAllowedSlots"),null,nameof(Patches.AllowedSlots));Patch(AccessTools.Method(a.GetType("QuickStackStore.QuickStackModule",true),"QuickStackIntoThisContainer",new[]{typeof(List<ItemData>),typeof(List<ItemData>),typeof(Inventory),typeof(Inventory),typeof(bool)}),nameof(Patches.QuickStackTransfer),null,nameof(Patches.QuickStackChestReads));}}
