@@ -31,7 +31,7 @@ public sealed class Plugin:BaseUnityPlugin{
  /// quick-stack installer is a lambda, so qss is only read when StartupPlan.Install chooses to call
  /// it.
  /// </summary>
- void Start(){harmony=new Harmony(Id);try{bool q=BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(QssId,out var qss);bool qssLoaded=StartupPlan.Install(q,q?qss.Metadata.Version.ToString():null,InstallCore,()=>InstallQss(qss.Instance.GetType().Assembly));Ready=true;Logger.LogInfo("Slot Anchor 0.1.5 READY. "+(qssLoaded?"Quick Stack 1.4.16 integration installed.":"Standalone mode; Quick Stack is not installed.")+" Key: "+hotkey.Value);}catch(Exception e){Ready=false;harmony.UnpatchSelf();Logger.LogError("Slot Anchor DISABLED; no locks are active: "+e);}}
+ void Start(){harmony=new Harmony(Id);try{bool q=BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(QssId,out var qss);bool qssLoaded=StartupPlan.Install(q,q?qss.Metadata.Version.ToString():null,InstallCore,()=>InstallQss(qss.Instance.GetType().Assembly));Ready=true;Logger.LogInfo("Slot Anchor 0.1.5 READY. "+(qssLoaded?"Quick Stack "+StartupPlan.SupportedQuickStack+" integration installed.":"Standalone mode; Quick Stack is not installed.")+" Key: "+hotkey.Value);}catch(Exception e){Ready=false;harmony.UnpatchSelf();Logger.LogError("Slot Anchor DISABLED; no locks are active: "+e);}}
  Harmony harmony;
  /// <summary>
  /// Clearing Ready first makes every filter fall back to the unfiltered item lists while patches
