@@ -120,9 +120,9 @@ internal static class Overlay {
                         new Vector2(-2, 0), Vector2.zero, Cyan);
                     // Offsets from -17,-21 to -1,-1 at the top-right corner give a 16 by 20 box,
                     // the size of the lock texture, set 1 px in from the edge.
-                    var key = Image("Lock", overlay, new Vector2(1, 1), Vector2.one,
+                    var badge = Image("Lock", overlay, new Vector2(1, 1), Vector2.one,
                         new Vector2(-17, -21), new Vector2(-1, -1), Color.white);
-                    Set(key, "sprite", lockSprite);
+                    Set(badge, "sprite", lockSprite);
                 }
 
                 overlay.gameObject.SetActive(true);
