@@ -128,12 +128,12 @@ public sealed class Host : IDisposable {
     /// <summary>Each shown grid row by row: a cell's item and stack, "#" where its lock overlay is
     /// shown and the ghost's sprite in brackets where that is shown.</summary>
     void Show() {
-        foreach (var (name, grid) in new[] { ("player", Gui.m_playerGrid), ("chest", Gui.m_containerGrid) }) {
-            var inv = name == "player" ? Player.GetInventory() : Open;
+        foreach (var name in new[] { "player", "chest" }) {
+            var inv = InventoryOf(name);
             if (inv == null) continue;
             Console.WriteLine(name + ":");
             for (int y = 0; y < inv.GetHeight(); y++)
-                Console.WriteLine(string.Join("|", Enumerable.Range(0, inv.GetWidth()).Select(x => Cell(grid, inv, x, y).PadRight(10))).TrimEnd());
+                Console.WriteLine(string.Join("|", Enumerable.Range(0, inv.GetWidth()).Select(x => Cell(GridOf(name), inv, x, y).PadRight(10))).TrimEnd());
         }
     }
 
