@@ -20,8 +20,6 @@ public sealed class Host : IDisposable {
     public readonly Chat Chat;
     public readonly Dictionary<string, Container> Containers = new();
 
-    const string QssId = "goldenrevolver.quick_stack_store";
-
     /// <summary>--qss VERSION loads the Quick Stack stand-in first, registered under that version.</summary>
     public Host(params string[] args) {
         Chainloader.PluginInfos.Clear();
@@ -45,8 +43,8 @@ public sealed class Host : IDisposable {
         var manager = new GameObject("BepInEx_Manager");
         if (Array.IndexOf(args, "--qss") is var i and >= 0) {
             plugins.AddRange(Chainloader.Load(Path.Combine(AppContext.BaseDirectory, "QuickStackStore.dll"), manager));
-            var meta = Chainloader.PluginInfos[QssId].Metadata;
-            Chainloader.PluginInfos[QssId].Metadata = new BepInPlugin(meta.GUID, meta.Name, args[i + 1]);
+            var qss = Chainloader.PluginInfos[SlotAnchor.Plugin.QssId];
+            qss.Metadata = new BepInPlugin(qss.Metadata.GUID, qss.Metadata.Name, args[i + 1]);
         }
         plugins.AddRange(Chainloader.Load(Path.Combine(AppContext.BaseDirectory, "SlotAnchor.dll"), manager));
         foreach (var p in plugins) p.SendMessage("Start");
@@ -108,7 +106,7 @@ public sealed class Host : IDisposable {
                 grave.GetComponent<TombStone>().m_owner = Player.m_playerID;
                 grave.m_inventory.MoveAll(Player.GetInventory());
                 break;
-            case "sort" or "quickstack" or "restock" or "storeall" or "takeallqss" or "trash" when !Chainloader.PluginInfos.ContainsKey(QssId):
+            case "sort" or "quickstack" or "restock" or "storeall" or "takeallqss" or "trash" when !Chainloader.PluginInfos.ContainsKey(SlotAnchor.Plugin.QssId):
                 Console.WriteLine("Quick Stack is not installed");
                 break;
             case "sort": SortModule.SortInternal(InventoryOf(a[1]), false, a[1] == "player" ? Player : null); break;
